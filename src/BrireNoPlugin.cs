@@ -65,6 +65,6 @@ namespace BrireNo
         /// The null check covers the idle case where the add-on was missing and no Harmony instance
         /// exists.
         /// </summary>
-        private void OnDestroy() { _harmony?.UnpatchSelf(); }
+        private void OnDestroy() { _harmony?.UnpatchAll(Guid); }
     }
 }

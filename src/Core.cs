@@ -64,8 +64,6 @@ namespace BrireNo
 
     // ---------------------------------------------------------------- context
 
-    internal enum ScopeKind { None, Work, Build, Eat }
-
     /// <summary>
     /// Static context for the worker half: which viking is acting and for what
     /// kind of task (Work, Build, Eat).

@@ -139,94 +139,94 @@ namespace BrireNo
             // The owner argument makes Patch look up the handler on HitLimit instead of Patches.
             Patch(h, report, "VikingNpc.OutputAtResourceLimit (rocks/boulders/veins: all drops at cap)",
                 M(npc, "OutputAtResourceLimit"),
-                postfix: nameof(OutputAtResourceLimit_Postfix), owner: typeof(HitLimit));
+                postfix: nameof(HitLimit.OutputAtResourceLimit_Postfix), owner: typeof(HitLimit));
 
             Patch(h, report, "VikingNpc.CauldronRecipes (banner dish list incl. extra stations)",
-                M(npc, "CauldronRecipes"), postfix: nameof(CauldronRecipes_Postfix), owner: typeof(Cook));
+                M(npc, "CauldronRecipes"), postfix: nameof(Cook.CauldronRecipes_Postfix), owner: typeof(Cook));
             Patch(h, report, "VikingNpc.FindBrewTask (brewer crafts mead bases)",
-                M(npc, "FindBrewTask"), postfix: nameof(FindBrewTask_Postfix), owner: typeof(Cook));
+                M(npc, "FindBrewTask"), postfix: nameof(Cook.FindBrewTask_Postfix), owner: typeof(Cook));
             // FindRecipeTask now carries both the CookKeep transpiler above and this prefix.
             Patch(h, report, "VikingNpc.FindRecipeTask (extra cook stations + FishRaw planner)",
-                M(npc, "FindRecipeTask"), prefix: nameof(FindRecipeTask_Prefix), owner: typeof(Cook));
+                M(npc, "FindRecipeTask"), prefix: nameof(Cook.FindRecipeTask_Prefix), owner: typeof(Cook));
 
             // Priority 800 is above Harmony's default, so this prefix runs before the
             // ChestFor_Prefix attached further down at the default priority.
             Patch(h, report, "VikingNpc.ChestFor (never deposit into Dump chests; runs first)",
-                M(npc, "ChestFor"), prefix: nameof(ChestForDump_Prefix),
+                M(npc, "ChestFor"), prefix: nameof(Sorting.ChestForDump_Prefix),
                 prefixPriority: 800, owner: typeof(Sorting));
             Patch(h, report, "VikingNpc.SortDestination (ignore Dump chests and wrong-category tagged chests)",
-                M(npc, "SortDestination"), postfix: nameof(SortDestination_Postfix),
+                M(npc, "SortDestination"), postfix: nameof(Sorting.SortDestination_Postfix),
                 owner: typeof(Sorting));
             Patch(h, report, "VikingNpc.ChestSuits (tagged chests keep their category)",
-                M(npc, "ChestSuits"), postfix: nameof(ChestSuits_Postfix), owner: typeof(Sorting));
+                M(npc, "ChestSuits"), postfix: nameof(Sorting.ChestSuits_Postfix), owner: typeof(Sorting));
 
             // ---------------- custom chest tags ----------------
             Patch(h, report, "Container.GetHoverText (chest tag + hint)",
                 AccessTools.Method(typeof(Container), "GetHoverText"),
-                postfix: nameof(GetHoverText_Postfix), owner: typeof(ChestTagUI));
+                postfix: nameof(ChestTagUI.GetHoverText_Postfix), owner: typeof(ChestTagUI));
             // Priority 200 is below the default, so other Interact prefixes at the default
             // priority run before this one.
             Patch(h, report, "Container.Interact (modifier + Use opens the Tag Picker)",
                 AccessTools.Method(typeof(Container), "Interact"),
-                prefix: nameof(Interact_Prefix),
+                prefix: nameof(ChestTagUI.Interact_Prefix),
                 prefixPriority: 200, owner: typeof(ChestTagUI));
             // Input is blocked on both PlayerController and Player while the picker is open.
             Patch(h, report, "PlayerController.TakeInput (blocked while the picker is open)",
                 AccessTools.Method(typeof(PlayerController), "TakeInput"),
-                postfix: nameof(TakeInput_Postfix), owner: typeof(ChestTagUI));
+                postfix: nameof(ChestTagUI.TakeInput_Postfix), owner: typeof(ChestTagUI));
             Patch(h, report, "Player.TakeInput (blocked while the picker is open)",
                 AccessTools.Method(typeof(Player), "TakeInput"),
-                postfix: nameof(TakeInput_Postfix), owner: typeof(ChestTagUI));
+                postfix: nameof(ChestTagUI.TakeInput_Postfix), owner: typeof(ChestTagUI));
             Patch(h, report, "Menu.Update (Escape closes the picker)",
                 AccessTools.Method(typeof(Menu), "Update"),
-                prefix: nameof(MenuUpdate_Prefix), owner: typeof(ChestTagUI));
+                prefix: nameof(ChestTagUI.MenuUpdate_Prefix), owner: typeof(ChestTagUI));
             Patch(h, report, "GameCamera.UpdateMouseCapture (free cursor while the picker is open)",
                 AccessTools.Method(typeof(GameCamera), "UpdateMouseCapture"),
-                postfix: nameof(UpdateMouseCapture_Postfix), owner: typeof(ChestTagUI));
+                postfix: nameof(ChestTagUI.UpdateMouseCapture_Postfix), owner: typeof(ChestTagUI));
             // FindSortTask also gets a postfix further down; prefix and postfix stack on the same
             // target.
             Patch(h, report, "VikingNpc.FindSortTask (empty Dump chests first)",
-                M(npc, "FindSortTask"), prefix: nameof(FindSortTaskDump_Prefix),
+                M(npc, "FindSortTask"), prefix: nameof(Sorting.FindSortTaskDump_Prefix),
                 owner: typeof(Sorting));
 
             Patch(h, report, "VikingNpc.FindKeeperTask (feeding scope)", M(npc, "FindKeeperTask"),
-                prefix: nameof(Feed_Prefix), finalizer: nameof(Feed_Finalizer), owner: typeof(Keeper));
+                prefix: nameof(Keeper.Feed_Prefix), finalizer: nameof(Keeper.Feed_Finalizer), owner: typeof(Keeper));
             Patch(h, report, "VikingNpc.FindCullTask (culling scope)", M(npc, "FindCullTask"),
-                prefix: nameof(Cull_Prefix), finalizer: nameof(Cull_Finalizer), owner: typeof(Keeper));
+                prefix: nameof(Keeper.Cull_Prefix), finalizer: nameof(Keeper.Cull_Finalizer), owner: typeof(Keeper));
             Patch(h, report, "Tameable.IsHungry (species at meat cap not fed)",
                 AccessTools.Method(typeof(Tameable), "IsHungry"),
-                postfix: nameof(IsHungry_Postfix), owner: typeof(Keeper));
+                postfix: nameof(Keeper.IsHungry_Postfix), owner: typeof(Keeper));
             Patch(h, report, "VikingNpc.IsCullable (species at meat cap not culled)",
-                M(npc, "IsCullable"), postfix: nameof(IsCullable_Postfix), owner: typeof(Keeper));
+                M(npc, "IsCullable"), postfix: nameof(Keeper.IsCullable_Postfix), owner: typeof(Keeper));
 
             // This prefix keeps the default priority and so runs after the Dump-chest prefix on
             // the same method.
             Patch(h, report, "VikingNpc.ChestFor (signed > single-item > empty > same-category > RALNENEX)",
-                M(npc, "ChestFor"), prefix: nameof(ChestFor_Prefix), owner: typeof(Sorting));
+                M(npc, "ChestFor"), prefix: nameof(Sorting.ChestFor_Prefix), owner: typeof(Sorting));
             Patch(h, report, "VikingNpc.FindSortTask (smart split of mixed chests)",
-                M(npc, "FindSortTask"), postfix: nameof(FindSortTask_Postfix),
+                M(npc, "FindSortTask"), postfix: nameof(Sorting.FindSortTask_Postfix),
                 owner: typeof(Sorting));
 
             // ---------------- stoking and kilning are fuel, not inputs ----------------
             foreach (var t in new[] { "FindStokerTask", "FindCookTask", "WatchCookTask" })
                 Patch(h, report, "VikingNpc." + t + " (fuel/kiln planning scope)", M(npc, t),
-                    prefix: nameof(FuelScope_Prefix), finalizer: nameof(FuelScope_Finalizer),
+                    prefix: nameof(WoodGuard.FuelScope_Prefix), finalizer: nameof(WoodGuard.FuelScope_Finalizer),
                     owner: typeof(WoodGuard));
             // Counts seen by the fuel planners exclude special wood while a fuel scope is open.
             Patch(h, report, "VikingNpc.BackpackCount (special wood not fuel)",
-                M(npc, "BackpackCount"), postfix: nameof(BackpackCount_Postfix),
+                M(npc, "BackpackCount"), postfix: nameof(WoodGuard.BackpackCount_Postfix),
                 owner: typeof(WoodGuard));
             Patch(h, report, "VikingNpc.FeedStation (never feed special wood as fuel/kiln input)",
-                M(npc, "FeedStation"), prefix: nameof(FeedStation_Prefix), owner: typeof(WoodGuard));
+                M(npc, "FeedStation"), prefix: nameof(WoodGuard.FeedStation_Prefix), owner: typeof(WoodGuard));
 
             // Banner menu: hide the game's [item_...] junk rows, label and step the rows.
             Patch(h, report, "SettlementResourceLimits.Resources (hide [item_...] junk)",
-                M(lim, "Resources"), postfix: nameof(Resources_Postfix), owner: typeof(BannerMenu));
+                M(lim, "Resources"), postfix: nameof(BannerMenu.Resources_Postfix), owner: typeof(BannerMenu));
             Patch(h, report, "SettlementResourceLimits.Open (Global/Banner row labels)",
-                M(lim, "Open"), prefix: nameof(Open_Prefix), finalizer: nameof(Ctx_Finalizer),
+                M(lim, "Open"), prefix: nameof(BannerMenu.Open_Prefix), finalizer: nameof(BannerMenu.Ctx_Finalizer),
                 owner: typeof(BannerMenu));
             Patch(h, report, "SettlementResourceLimits.Edit (finer step buttons)",
-                M(lim, "Edit"), prefix: nameof(Edit_Prefix), finalizer: nameof(Ctx_Finalizer),
+                M(lim, "Edit"), prefix: nameof(BannerMenu.Edit_Prefix), finalizer: nameof(BannerMenu.Ctx_Finalizer),
                 owner: typeof(BannerMenu));
 
             // The dialog type is resolved by name, so when it is absent dlgOpen stays null and
@@ -245,11 +245,11 @@ namespace BrireNo
                                 typeof(List<>).MakeGenericType(optType), extrasType });
             }
             Patch(h, report, "VikingDialog.Open (banner menu rows/steps)", dlgOpen,
-                prefix: nameof(Dialog_Prefix), owner: typeof(BannerMenu));
+                prefix: nameof(BannerMenu.Dialog_Prefix), owner: typeof(BannerMenu));
 
             Patch(h, report, "CookingStation.UpdateCooking (no overcooking into coal)",
                 AccessTools.Method(typeof(CookingStation), "UpdateCooking"),
-                transpiler: nameof(UpdateCooking_Transpiler), owner: typeof(NoBurn));
+                transpiler: nameof(NoBurn.UpdateCooking_Transpiler), owner: typeof(NoBurn));
             // Same pattern as CookKeep: if the NoBurn transpiler made no rewrites, the hook is
             // counted as failed rather than applied.
             if (NoBurn.Rewrites == 0)
