@@ -114,7 +114,7 @@ namespace BrireNo.Tests
             Item("Nothing", Type.Material).GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_untranslated";
             db.m_items.AddRange(Items.Values);
             foreach (var w in new[] { ("KEY_Use", "E"), ("msg_cantopen", "You can't open this"), ("vnpc_resource_unlimited", "Unlimited"),
-                                      ("piece_container_open", "Open") })
+                                      ("piece_container_open", "Open"), ("item_roundlog", "Core wood") })
                 Localization.instance.AddWord(w.Item1, w.Item2);
 
             CraftingStation Station(string name) { var s = Prefab<CraftingStation>(name); s.m_name = "$" + name; return s; }
