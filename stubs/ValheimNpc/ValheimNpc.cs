@@ -209,7 +209,7 @@ namespace ValheimNpc
         public HashSet<string> CookChosen() => m_cookChosen;
 
         public static bool IsStorageChest(Container c)
-            => c != null && c.GetInventory() != null && c.GetComponent<Piece>() != null && c.GetComponent<TombStone>() == null && !c.m_private;
+            => c != null && c.GetInventory() != null && c.GetComponent<Piece>() != null && c.GetComponent<TombStone>() == null;
 
         /// <summary>The sign on a chest ("" = unsigned): the item it is meant for.</summary>
         public static string SignOf(Container c) => c.GetComponent<ZNetView>()?.GetZDO()?.GetString(SignKey, "") ?? "";

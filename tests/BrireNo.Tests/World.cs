@@ -209,6 +209,7 @@ namespace BrireNo.Tests
         public void Dispose()
         {
             foreach (var go in m_made) UnityEngine.Object.Destroy(go);
+            Input.Held.Clear();
             Tick();
         }
     }
