@@ -9,6 +9,8 @@ namespace BrireNo.Tests
     /// <summary>Jobs 14 and 17: the Chest Tag Picker and the banner menu, from the game's own calls.</summary>
     public class ChestTagBannerTests
     {
+        public ChestTagBannerTests() { Host.Ensure(); }
+
         static string Tag(Container c) => c.GetComponent<ZNetView>().GetZDO().GetString(ChestTagging.Key, "");
         static string LastMessage() => MessageHud.instance.m_shown.Last();
 

@@ -10,6 +10,8 @@ namespace BrireNo.Tests
     /// <summary>Job 19: the server and client sides of the config sync, from the game's own calls.</summary>
     public class ConfigSyncTests
     {
+        public ConfigSyncTests() { Host.Ensure(); }
+
         sealed class Socket : ISocket
         {
             private readonly string m_host;

@@ -9,6 +9,8 @@ namespace BrireNo.Tests
     /// <summary>Jobs 9-12 and 18: the cook, the brewer and the cooking station, from the stand-ins' own calls.</summary>
     public class CookTests
     {
+        public CookTests() { Host.Ensure(); }
+
         static void Limit(World w, string prefab, int value) => w.Banner.GetComponent<ZNetView>().InvokeRPC("VNPC_ResourceLimit", prefab, value);
 
         [Fact]

@@ -9,6 +9,8 @@ namespace BrireNo.Tests
     /// <summary>Jobs 2-7: the global Max cap, per-item overrides and Min reserves, from the add-on's own calls.</summary>
     public class LimitsTests
     {
+        public LimitsTests() { Host.Ensure(); }
+
         [Fact]
         public void LimitGivesCategoryMaxUnlessTheBannerSetsOne()
         {
@@ -28,7 +30,6 @@ namespace BrireNo.Tests
         [Fact]
         public void OverridesResolveByPrefabNameAndTokenAndWarnOnceOnBadEntries()
         {
-            Host.Ensure();
             foreach (var name in new[] { "RoundLog", "Core wood", "$item_roundlog" })
                 using (Host.Set(Cfg.PerItemOverrides, name + ":20:0"))
                     Assert.Equal(20, Rules.Min("RoundLog"));

@@ -9,6 +9,8 @@ namespace BrireNo.Tests
     /// <summary>Jobs 8, 15 and 16: the miner, the keeper and special wood, from the stand-ins' own calls.</summary>
     public class MinerKeeperWoodTests
     {
+        public MinerKeeperWoodTests() { Host.Ensure(); }
+
         static void AtLimit(World w, Container chest, string prefab, int n)
         {
             w.Banner.GetComponent<ZNetView>().InvokeRPC("VNPC_ResourceLimit", prefab, n);
