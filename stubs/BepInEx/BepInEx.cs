@@ -32,10 +32,7 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; set; }
-    }
+    public class PluginInfo { }
 
     public static class Paths
     {

@@ -21,7 +21,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public long UserID { get; }
     public uint ID { get; }
-    public static ZDOID None => default(ZDOID);
     public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID z && Equals(z);
