@@ -340,7 +340,7 @@ namespace BrireNo
         /// Case-insensitive substring test that returns true at the first word found, and false for
         /// an empty list.
         /// </summary>
-        static bool Has(string s, string[] words)
+        internal static bool Has(string s, string[] words)
         {
             foreach (var w in words)
                 if (s.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0) return true;

@@ -52,15 +52,13 @@ namespace BrireNo
             if (food == Category.Seeds) return SortCategory.Seeds;
             if (food != Category.None && food != Category.NonFood) return SortCategory.FoodKitchen;
             if (WoodGuard.IsRegularWood(prefab) || WoodGuard.IsProtected(prefab) || WoodGuard.LooksLikeWood(prefab)
-                || Has(all, new[] { "coal", "resin" })) return SortCategory.WoodFuel;
+                || ItemClassifier.Has(all, new[] { "coal", "resin" })) return SortCategory.WoodFuel;
             if (Metals().Contains(prefab)) return SortCategory.OresMetals;
             if (sh.m_value > 0 || prefab == "Coins") return SortCategory.Valuables;
-            if (Has(all, StoneWords)) return SortCategory.StoneBuilding;
-            if (Has(all, PartWords)) return SortCategory.PartsCores;
+            if (ItemClassifier.Has(all, StoneWords)) return SortCategory.StoneBuilding;
+            if (ItemClassifier.Has(all, PartWords)) return SortCategory.PartsCores;
             return SortCategory.HidesDrops;
         }
-
-        static bool Has(string s, string[] words) => words.Any(w => s.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
 
         private static HashSet<string> Metals()
         {
