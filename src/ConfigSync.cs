@@ -306,7 +306,7 @@ namespace BrireNo
         static void OnSnapshot(long sender, ZPackage pkg)
         {
             var zn = ZNet.instance;
-            if (zn == null || zn.IsServer() || s_cfg == null) return;     // only remote clients apply this
+            if (zn == null || zn.IsServer() || s_cfg == null || sender != ZRoutedRpc.instance?.GetServerPeerID()) return;     // only remote clients apply this, and only from the server
             int changed = 0;
             s_applying = true;
             try

@@ -631,11 +631,13 @@ namespace BrireNo
                     .OrderBy(i => i.m_quality).FirstOrDefault();
                 if (drop == null) continue;
                 int q = drop.m_quality;
-                // If removal fails, the method returns before any output is added.
-                if (!stock.RemoveItem(drop, need)) return; // nothing consumed -> nothing minted
                 // The yield follows the quality of the consumed stack: amount 1, quality 2,
                 // multiplier 1 gives 2.
                 int yield = OneIngredientYield(recipe.m_amount, q, recipe.m_qualityResultAmountMultiplier);
+                // Nothing is consumed when the product has no room (a stack used up frees its slot).
+                if (drop.m_stack > need && !stock.CanAddItem(recipe.m_item.gameObject, yield)) return;
+                // If removal fails, the method returns before any output is added.
+                if (!stock.RemoveItem(drop, need)) return; // nothing consumed -> nothing minted
                 string prefab = recipe.m_item.gameObject.name;
                 stock.AddItem(prefab, yield, 1, 0, 0L, "", false, false);
                 try { (s_zanim?.GetValue(viking) as ZSyncAnimation)?.SetTrigger("interact"); }

@@ -149,6 +149,8 @@ public class ZRoutedRpc
     public void Register(string name, Action<long> f) { m_functions[name] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name] = f; }
+    /// <summary>The server's peer id: this side's own on the server, else the peer a client is connected to.</summary>
+    public long GetServerPeerID() => m_server ? ZNet.GetUID() : ZNet.instance?.m_peers.FirstOrDefault()?.m_uid ?? 0L;
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Server, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) { Sent.Add((targetPeerID, methodName, parameters)); }
 
@@ -222,6 +224,13 @@ public class Inventory
         item.m_stack = stack;
         item.m_quality = quality;
         return AddItem(item) ? item : null;
+    }
+
+    /// <summary>True when an empty slot or a stack of the same item takes it (stacks have no size cap here).</summary>
+    public bool CanAddItem(GameObject prefab, int stack = -1)
+    {
+        var item = prefab.GetComponent<ItemDrop>()?.m_itemData;
+        return item != null && (HaveEmptySlot() || m_inventory.Any(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality));
     }
 
     public bool AddItem(ItemDrop.ItemData item)

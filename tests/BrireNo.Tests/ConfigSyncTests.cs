@@ -88,6 +88,7 @@ namespace BrireNo.Tests
             using var w = new World();
             var znet = w.Make<ZNet>("ZNet", 0f);
             znet.m_isServer = false;
+            znet.m_peers.Add(new ZNetPeer { m_uid = 1 });
             var rpc = new ZRoutedRpc(false);
             rpc.m_onNewPeer(1);
             Assert.Equal((ZRoutedRpc.Server, "RalnenexRL_Request"), (rpc.Sent[0].Target, rpc.Sent[0].Method));
@@ -97,6 +98,8 @@ namespace BrireNo.Tests
             other.Write(0);
             rpc.Receive(1, "RalnenexRL_Snapshot", other);
             rpc.Receive(1, "RalnenexRL_Update", "0 - General", "PreventBurnedFood", "false");
+            Assert.True(Cfg.PreventBurnedFood.Value);
+            rpc.Receive(8, "RalnenexRL_Snapshot", snapshot);               // routed by another client, not the server
             Assert.True(Cfg.PreventBurnedFood.Value);
             rpc.Receive(1, "RalnenexRL_Snapshot", snapshot);
             Assert.False(Cfg.PreventBurnedFood.Value);

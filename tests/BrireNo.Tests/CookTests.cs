@@ -72,6 +72,10 @@ namespace BrireNo.Tests
             Assert.Equal(("$item_perch", 5), (fetch.Item, fetch.Count));
             Assert.True(w.Viking.PerformTask(fetch));
             Assert.Equal(3, Count(w.Viking.m_backpack, "Perch"));
+            for (int q = 2; q <= 32; q++) w.Viking.m_backpack.AddItem("Wood", 1, q, 0, 0L, "");
+            Assert.True(w.Viking.PerformTask(w.Viking.FindRecipeTask()));
+            Assert.Equal((3, 0), (Count(w.Viking.m_backpack, "Perch"), Count(w.Viking.m_backpack, "FishRaw")));  // full: nothing lost
+            w.Viking.m_backpack.RemoveItem(w.Viking.m_backpack.GetAllItems().Last(), 1);
             Assert.True(w.Viking.PerformTask(w.Viking.FindRecipeTask()));
             Assert.Equal((2, 1), (Count(w.Viking.m_backpack, "Perch"), Count(w.Viking.m_backpack, "FishRaw")));
 
