@@ -230,12 +230,15 @@ public class Inventory
     public bool CanAddItem(GameObject prefab, int stack = -1)
     {
         var item = prefab.GetComponent<ItemDrop>()?.m_itemData;
-        return item != null && (HaveEmptySlot() || m_inventory.Any(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality));
+        return item != null && (HaveEmptySlot() || SameStack(item) != null);
     }
+
+    private ItemDrop.ItemData SameStack(ItemDrop.ItemData item)
+        => m_inventory.FirstOrDefault(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality);
 
     public bool AddItem(ItemDrop.ItemData item)
     {
-        var same = m_inventory.FirstOrDefault(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality);
+        var same = SameStack(item);
         if (same != null) same.m_stack += item.m_stack;
         else if (HaveEmptySlot()) m_inventory.Add(item);
         else return false;
