@@ -7,7 +7,7 @@
 using System;
 using BepInEx;
 using BepInEx.Bootstrap;
-using HarmonyX = HarmonyLib.Harmony;
+using HarmonyLib;
 
 namespace BrireNo
 {
@@ -24,7 +24,7 @@ namespace BrireNo
         public const string Version = "1.6.0";
         public const string RalnenexGuid = "com.valheimnpc.vikings";
 
-        private HarmonyX _harmony;
+        private Harmony _harmony;
 
         private void Awake()
         {
@@ -41,7 +41,7 @@ namespace BrireNo
                 return;
             }
 
-            _harmony = new HarmonyX(Guid);
+            _harmony = new Harmony(Guid);
             var report = Patches.ApplyAll(_harmony);
             if (report.Failed.Count == 0)
                 Log.Info(string.Format("{0} {1} ready: {2} hooks attached to Vikings for Hire / Valheim.",

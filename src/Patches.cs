@@ -13,7 +13,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
-using HarmonyX = HarmonyLib.Harmony;
 
 namespace BrireNo
 {
@@ -50,7 +49,7 @@ namespace BrireNo
         /// </summary>
         internal static bool Trace;
 
-        public static PatchReport ApplyAll(HarmonyX h)
+        public static PatchReport ApplyAll(Harmony h)
         {
             // Missing internals are reported but patching goes on; each target that cannot be
             // resolved is then recorded as failed on its own line.
@@ -281,7 +280,7 @@ namespace BrireNo
         /// Handler names are resolved by reflection on owner, which defaults to Patches. A
         /// prefixPriority of -1 is Harmony's default priority.
         /// </summary>
-        private static void Patch(HarmonyX h, PatchReport rep, string label, MethodBase target,
+        private static void Patch(Harmony h, PatchReport rep, string label, MethodBase target,
             string prefix = null, string postfix = null,
             string transpiler = null, string finalizer = null, Type owner = null,
             int prefixPriority = -1)
