@@ -91,8 +91,8 @@ namespace BrireNo
             s_slValue = AccessTools.Field(slider, "Value");
             s_slDescribe = AccessTools.Field(slider, "Describe");
             s_slEnabled = AccessTools.Field(slider, "Enabled");
-            s_edit = AccessTools.Method(Ralnenex.Limits, "Edit");
-            s_open = AccessTools.Method(Ralnenex.Limits, "Open");
+            s_edit = AccessTools.Method(VikingsForHire.Limits, "Edit");
+            s_open = AccessTools.Method(VikingsForHire.Limits, "Open");
             return s_optionType != null;
         }
 
@@ -195,7 +195,7 @@ namespace BrireNo
         /// </summary>
         private static int RawOrPending(ZDO z, string prefab)
         {
-            int raw = Ralnenex.RawLimit(z, prefab);
+            int raw = VikingsForHire.RawLimit(z, prefab);
             string key = PendingKey(z, prefab);
             if (s_pending.TryGetValue(key, out var p))
             {
@@ -260,7 +260,7 @@ namespace BrireNo
                 // name.
                 string prefab = data.m_dropPrefab != null ? data.m_dropPrefab.name : slice[i].name;
                 int raw = RawOrPending(z, prefab);
-                int stock = Ralnenex.Stock(z, prefab);
+                int stock = VikingsForHire.Stock(z, prefab);
                 string label = Localization.instance.Localize(data.m_shared.m_name) + " — " + stock + " / "
                     + FormatCap(raw, Rules.Min(prefab), Rules.Max(prefab), unlimited);
                 var old = options[i];

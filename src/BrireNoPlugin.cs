@@ -16,13 +16,13 @@ namespace BrireNo
     /// patch.
     /// </summary>
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency(RalnenexGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(VikingsForHireGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class BrireNoPlugin : BaseUnityPlugin
     {
         public const string Guid = "com.jaltavio.ralnenex.resourcelimits";
         public const string Name = "BrireNo";
         public const string Version = "1.6.0";
-        public const string RalnenexGuid = "com.valheimnpc.vikings";
+        public const string VikingsForHireGuid = "com.valheimnpc.vikings";
 
         private Harmony _harmony;
 
@@ -35,9 +35,9 @@ namespace BrireNo
             ConfigSync.Attach(Config);
 
             // Without the add-on, nothing is patched and _harmony stays null.
-            if (!Chainloader.PluginInfos.ContainsKey(RalnenexGuid))
+            if (!Chainloader.PluginInfos.ContainsKey(VikingsForHireGuid))
             {
-                Log.Warn("Vikings for Hire (" + RalnenexGuid + ") is not installed - nothing to patch. " + Name + " is idle.");
+                Log.Warn("Vikings for Hire (" + VikingsForHireGuid + ") is not installed - nothing to patch. " + Name + " is idle.");
                 return;
             }
 

@@ -80,10 +80,10 @@ namespace BrireNo
             // never searched for again.
             if (s_init) return;
             s_init = true;
-            // IsStorageChest is only looked up when Ralnenex.VikingNpc is available; otherwise the
+            // IsStorageChest is only looked up when VikingsForHire.VikingNpc is available; otherwise the
             // component test in IsTaggable decides.
-            s_isStorage = Ralnenex.VikingNpc != null
-                ? HarmonyLib.AccessTools.Method(Ralnenex.VikingNpc, "IsStorageChest", new[] { typeof(Container) }) : null;
+            s_isStorage = VikingsForHire.VikingNpc != null
+                ? HarmonyLib.AccessTools.Method(VikingsForHire.VikingNpc, "IsStorageChest", new[] { typeof(Container) }) : null;
             s_checkAccess = HarmonyLib.AccessTools.Method(typeof(Container), "CheckAccess", new[] { typeof(long) });
         }
 

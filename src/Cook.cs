@@ -18,7 +18,7 @@ using HarmonyLib;
 namespace BrireNo
 {
     /// <summary>
-    /// Extends RALNENEX's cook beyond its cauldron-only planner: culinary recipes on other cooking
+    /// Extends Vikings for Hire's cook beyond its cauldron-only planner: culinary recipes on other cooking
     /// stations, fish filleting, and mead bases for the brewer. Never cooks past CookKeep and never
     /// fills a product past its settlement limit.
     /// </summary>
@@ -171,7 +171,7 @@ namespace BrireNo
         }
 
         /// <summary>A cauldron recipe whose output has food stats.</summary>
-        private static bool RalnenexCauldronRule(Recipe r) =>
+        private static bool VikingsForHireCauldronRule(Recipe r) =>
             r.m_craftingStation.name.IndexOf("cauldron", StringComparison.OrdinalIgnoreCase) >= 0 &&
             (r.m_item.m_itemData.m_shared.m_food > 0f || r.m_item.m_itemData.m_shared.m_foodStamina > 0f);
 
@@ -237,7 +237,7 @@ namespace BrireNo
                 // recorded whether or not the cook may also make it.
                 if (isFermentableInput) c.Bases.Add(r);
                 if (!CookMayMake(isFermentableInput, brew)) continue;
-                bool cauldronRule = RalnenexCauldronRule(r);
+                bool cauldronRule = VikingsForHireCauldronRule(r);
                 // A dish from a non-cauldron station needs the extra-stations toggle, a culinary
                 // output, and a station that passed the half-culinary test.
                 bool station = extra && culinary.Contains(r) && c.CookStations.Contains(r.m_craftingStation.m_name);
@@ -300,9 +300,9 @@ namespace BrireNo
         {
             if (s_tried) return s_ready;
             s_tried = true;
-            var viking = Ralnenex.VikingNpc;
-            var work = Ralnenex.WorkTask;
-            if (viking == null || work == null || Ralnenex.TaskKind == null) return false;
+            var viking = VikingsForHire.VikingNpc;
+            var work = VikingsForHire.WorkTask;
+            if (viking == null || work == null || VikingsForHire.TaskKind == null) return false;
             s_cookChosen = AccessTools.Method(viking, "CookChosen");
             s_backpackCount = AccessTools.Method(viking, "BackpackCount", new[] { typeof(string) });
             s_findWithdraw = AccessTools.Method(viking, "FindWithdrawTask");
@@ -317,7 +317,7 @@ namespace BrireNo
             s_backpackInv = AccessTools.Property(viking, "BackpackInventory");
             // Picks the three-parameter IsAtLimit overload whose second parameter is an ItemDrop;
             // AtLimit passes the viking, the item and null.
-            s_isAtLimitDrop = Ralnenex.Limits?.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            s_isAtLimitDrop = VikingsForHire.Limits?.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                 .FirstOrDefault(m => m.Name == "IsAtLimit" && m.GetParameters().Length == 3 &&
                     m.GetParameters()[1].ParameterType == typeof(ItemDrop));
             var plugin = AccessTools.TypeByName("ValheimNpc.Plugin");
@@ -332,15 +332,15 @@ namespace BrireNo
             s_wAct = AccessTools.Field(work, "Act");
             // If the Custom enum value is missing, s_custom stays null and the readiness check
             // below fails.
-            try { s_custom = Enum.Parse(Ralnenex.TaskKind, "Custom"); } catch { s_custom = null; }
+            try { s_custom = Enum.Parse(VikingsForHire.TaskKind, "Custom"); } catch { s_custom = null; }
             // s_zanim and s_cookKeep are not part of this check; the code that uses them guards
             // against null.
             s_ready = new object[] { s_cookChosen, s_backpackCount, s_findWithdraw, s_cookRecipe, s_stationsInZone,
                 s_getSettlementId, s_supplies, s_backpackInv, s_isAtLimitDrop, s_wKind, s_wTarget, s_wPoint, s_wReach,
                 s_wCooldown, s_wValid, s_wAct, s_custom }.All(x => x != null);
             if (!s_ready)
-                Log.Warn("Cook extension: some RALNENEX internals were not found - " +
-                         "the cook keeps RALNENEX's own cauldron behaviour.");
+                Log.Warn("Cook extension: some Vikings for Hire internals were not found - " +
+                         "the cook keeps Vikings for Hire's own cauldron behaviour.");
             return s_ready;
         }
 
@@ -354,7 +354,7 @@ namespace BrireNo
         /// </summary>
         internal static bool FindRecipeTask_Prefix(object __instance, ref object __result)
         {
-            if ((!ExtraStations && !Fish) || !Init()) return true; // run RALNENEX's cauldron-only planner
+            if ((!ExtraStations && !Fish) || !Init()) return true; // run Vikings for Hire's cauldron-only planner
             try
             {
                 __result = Plan(__instance as UnityEngine.Component);
@@ -363,23 +363,23 @@ namespace BrireNo
             catch (Exception e)
             {
                 // If planning throws, this call falls back to the host planner.
-                Log.Debug("cook-plan-err", () => "Cook planner failed, using RALNENEX's: " + e.Message);
+                Log.Debug("cook-plan-err", () => "Cook planner failed, using Vikings for Hire's: " + e.Message);
                 return true;
             }
         }
 
-        /// <summary>When RALNENEX's FindBrewTask finds nothing to do, the brewer crafts a mead base or
-        /// fetches its ingredients. Postfix-only, so RALNENEX's own plan stands whenever it has one.</summary>
+        /// <summary>When Vikings for Hire's FindBrewTask finds nothing to do, the brewer crafts a mead base or
+        /// fetches its ingredients. Postfix-only, so Vikings for Hire's own plan stands whenever it has one.</summary>
         internal static void FindBrewTask_Postfix(object __instance, ref object __result)
         {
             // Adds a plan only when the host found no brew task.
-            if (__result != null || !Brew || !Init()) return; // RALNENEX's plan stands
+            if (__result != null || !Brew || !Init()) return; // Vikings for Hire's plan stands
             try
             {
                 var viking = __instance as UnityEngine.Component;
                 // The m_workProblem field is looked up lazily here, outside Init, and kept for
                 // later calls.
-                if (s_workProblem == null) s_workProblem = AccessTools.Field(Ralnenex.VikingNpc, "m_workProblem");
+                if (s_workProblem == null) s_workProblem = AccessTools.Field(VikingsForHire.VikingNpc, "m_workProblem");
                 // Bails out when the host's problem string is the no-fermenter token.
                 if (s_workProblem?.GetValue(__instance) as string == "$vnpc_problem_no_fermenter") return;
                 var c = Get();
@@ -387,7 +387,7 @@ namespace BrireNo
                 var banner = SettlementZdo(viking);
                 int cookKeep = CookKeep();
                 // Fewest-owned base first
-                var bases = c.Bases.OrderBy(r => banner != null ? Ralnenex.Stock(banner, r.m_item.gameObject.name) : 0)
+                var bases = c.Bases.OrderBy(r => banner != null ? VikingsForHire.Stock(banner, r.m_item.gameObject.name) : 0)
                     .ThenBy(r => r.m_item.gameObject.name, StringComparer.Ordinal).ToList();
                 var task = PlanRecipes(viking, bases, (recipe, bz) =>
                 {
@@ -575,7 +575,7 @@ namespace BrireNo
         private static object MakeTask(UnityEngine.Component viking, Recipe recipe, CraftingStation at)
         {
             // Created through the work task type's non-public constructor.
-            var task = Activator.CreateInstance(Ralnenex.WorkTask, nonPublic: true);
+            var task = Activator.CreateInstance(VikingsForHire.WorkTask, nonPublic: true);
             s_wKind.SetValue(task, s_custom);
             s_wTarget.SetValue(task, at);
             s_wPoint.SetValue(task, at.transform.position);

@@ -165,7 +165,7 @@ namespace BrireNo
             Container c;
             // A chest counts only if it was registered, its Container still passes Unity's null
             // check, and the add-on classes it as storage.
-            return s_map.TryGetValue(inv, out c) && c != null && Ralnenex.IsStorageChest(c);
+            return s_map.TryGetValue(inv, out c) && c != null && VikingsForHire.IsStorageChest(c);
         }
     }
 }

@@ -1,9 +1,9 @@
 /*
- * Replaces Ralnenex's answer on whether a mining hit is at the resource limit with one based on the
+ * Replaces Vikings for Hire's answer on whether a mining hit is at the resource limit with one based on the
  * target's full drop list. The postfix takes the target and gets its drop names, either from a
  * cache or by walking its drop tables and any chain of objects spawned when it is destroyed. It
- * then checks each drop through an IsAtLimit method found on Ralnenex.Limits by reflection. Decide
- * combines the answers: the hit is blocked only when every drop is at its limit, and Ralnenex's own
+ * then checks each drop through an IsAtLimit method found on VikingsForHire.Limits by reflection. Decide
+ * combines the answers: the hit is blocked only when every drop is at its limit, and Vikings for Hire's own
  * answer is kept when no drops are known.
  */
 using System;
@@ -17,7 +17,7 @@ using UnityEngine;
 namespace BrireNo
 {
     /// <summary>
-    /// Re-gates RALNENEX's resource-limit check for mining hits on rocks, veins and destructibles: the hit
+    /// Re-gates Vikings for Hire's resource-limit check for mining hits on rocks, veins and destructibles: the hit
     /// is blocked only when every item the target can actually drop (its MineRock/MineRock5/
     /// DropOnDestroyed drop tables, plus those of the prefab it spawns when destroyed) is at its limit.
     /// </summary>
@@ -54,12 +54,12 @@ namespace BrireNo
         }
 
         // Block only when EVERY item the hit can spawn is at its limit. With no listed drops,
-        // keep RALNENEX's decision untouched.
-        public static bool Decide(IList<string> drops, Func<string, bool> atLimit, bool ralnenexResult)
+        // keep Vikings for Hire's decision untouched.
+        public static bool Decide(IList<string> drops, Func<string, bool> atLimit, bool vikingsForHireResult)
         {
             // For example, with drops Stone and Copper where only Stone is at its limit, the hit
-            // is allowed; if both are at their limit it is blocked, even when ralnenexResult was false.
-            if (drops == null || drops.Count == 0) return ralnenexResult;
+            // is allowed; if both are at their limit it is blocked, even when vikingsForHireResult was false.
+            if (drops == null || drops.Count == 0) return vikingsForHireResult;
             foreach (var d in drops) if (!atLimit(d)) return false;
             return true;
         }
@@ -106,7 +106,7 @@ namespace BrireNo
             return drops;
         }
 
-        static MethodInfo s_isAtLimitDrop;   // Ralnenex.IsAtLimit(object, ItemDrop, out string)
+        static MethodInfo s_isAtLimitDrop;   // SettlementResourceLimits.IsAtLimit(object, ItemDrop, out string)
 
         static bool AtLimit(object viking, string prefab)
         {
@@ -120,7 +120,7 @@ namespace BrireNo
             // false and the lookup is tried again on the next call.
             if (s_isAtLimitDrop == null)
             {
-                s_isAtLimitDrop = Ralnenex.Limits?.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                s_isAtLimitDrop = VikingsForHire.Limits?.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                     .FirstOrDefault(m => m.Name == "IsAtLimit" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(ItemDrop));
                 if (s_isAtLimitDrop == null) return false;
             }
@@ -131,11 +131,11 @@ namespace BrireNo
         internal static void OutputAtResourceLimit_Postfix(object __instance, MonoBehaviour target, ref bool __result)
         {
             if (!Cfg.IsActive || target == null) return;
-            if (target is TreeBase || target is TreeLog) return;   // trees keep RALNENEX's own decision
+            if (target is TreeBase || target is TreeLog) return;   // trees keep Vikings for Hire's own decision
             // Only rocks, veins and destructibles are re-decided; every other target keeps the
             // incoming result.
             if (!(target is MineRock) && !(target is MineRock5) && !(target is Destructible)) return;
-            // If reading the drops throws, __result stays as Ralnenex set it.
+            // If reading the drops throws, __result stays as Vikings for Hire set it.
             try
             {
                 var drops = DropsOf(target);

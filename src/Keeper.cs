@@ -17,7 +17,7 @@ namespace BrireNo
     /// <summary>
     /// Keeps an NPC from feeding or culling an animal while the raw meat it drops is stocked to its cap.
     /// When every capped raw-meat item the animal drops is at or above its cap at the NPC's
-    /// <see cref="Ralnenex.BannerFor"/> banner, <c>Tameable.IsHungry()</c> reports false during the NPC's feed
+    /// <see cref="VikingsForHire.BannerFor"/> banner, <c>Tameable.IsHungry()</c> reports false during the NPC's feed
     /// call and <c>Utils.IsCullable</c> reports false during its cull call.
     /// </summary>
     internal static class Keeper
@@ -57,7 +57,7 @@ namespace BrireNo
             if (ReferenceEquals(npc, null) || ReferenceEquals(animal, null)) return false;
             var drop = animal.GetComponent<CharacterDrop>();
             if (drop == null || drop.m_drops == null) return false;
-            var banner = Ralnenex.BannerFor(npc);
+            var banner = VikingsForHire.BannerFor(npc);
             if (banner == null) return false;
             var pairs = new List<KeyValuePair<int, int>>();
             var seen = new HashSet<string>(StringComparer.Ordinal);
@@ -69,7 +69,7 @@ namespace BrireNo
                 // A meat listed more than once in the drop table is checked only once.
                 if (!seen.Add(name)) continue;
                 if (ItemClassifier.Classify(name) != Category.RawMeats) continue;
-                pairs.Add(new KeyValuePair<int, int>(EffectiveCap(Ralnenex.RawLimit(banner, name), Rules.Max(name)), Ralnenex.Stock(banner, name)));
+                pairs.Add(new KeyValuePair<int, int>(EffectiveCap(VikingsForHire.RawLimit(banner, name), Rules.Max(name)), VikingsForHire.Stock(banner, name)));
             }
             return MeatAtCap(pairs);
         }

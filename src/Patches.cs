@@ -1,6 +1,6 @@
 /*
  * Attaches every hook of the mod through Harmony and holds the hooks that apply the global Max cap
- * and enforce Min reserves. ApplyAll calls Ralnenex.Init and then hooks each target through Patch,
+ * and enforce Min reserves. ApplyAll calls VikingsForHire.Init and then hooks each target through Patch,
  * which records every label as applied or failed in a PatchReport instead of throwing, so a
  * missing target disables only its own feature. Most reserve hooks work in two halves. Planner
  * prefixes decline or clamp a withdraw and tag the task they produce with a ScopeKind. Later,
@@ -54,16 +54,16 @@ namespace BrireNo
             // Missing internals are reported but patching goes on; each target that cannot be
             // resolved is then recorded as failed on its own line.
             var report = new PatchReport();
-            if (!Ralnenex.Init())
-                report.Failed.Add("RALNENEX internals not found: " + string.Join(", ", Ralnenex.Missing.ToArray()));
+            if (!VikingsForHire.Init())
+                report.Failed.Add("Vikings for Hire internals not found: " + string.Join(", ", VikingsForHire.Missing.ToArray()));
 
             // Either type may be null when Init failed; M then returns a null target, which Patch
             // reports as not found.
-            Type npc = Ralnenex.VikingNpc, lim = Ralnenex.Limits;
+            Type npc = VikingsForHire.VikingNpc, lim = VikingsForHire.Limits;
 
             // (label, target, prefix, postfix, transpiler, finalizer, owner, prefix priority)
             Patch(h, report, "SettlementResourceLimits.Limit (global Max cap, banner override)",
-                Ralnenex.LimitMethod, postfix: nameof(Limit_Postfix));
+                VikingsForHire.LimitMethod, postfix: nameof(Limit_Postfix));
             // Open and Edit are hooked again further down by BannerMenu, so two prefixes and two
             // finalizers stack on each of them.
             Patch(h, report, "SettlementResourceLimits.Open (banner menu shows banner limits)",
@@ -200,7 +200,7 @@ namespace BrireNo
 
             // This prefix keeps the default priority and so runs after the Dump-chest prefix on
             // the same method.
-            Patch(h, report, "VikingNpc.ChestFor (signed > single-item > empty > same-category > RALNENEX)",
+            Patch(h, report, "VikingNpc.ChestFor (signed > single-item > empty > same-category > Vikings for Hire)",
                 M(npc, "ChestFor"), prefix: nameof(Sorting.ChestFor_Prefix), owner: typeof(Sorting));
             Patch(h, report, "VikingNpc.FindSortTask (smart split of mixed chests)",
                 M(npc, "FindSortTask"), postfix: nameof(Sorting.FindSortTask_Postfix),
@@ -351,14 +351,14 @@ namespace BrireNo
             bool hasCook = list.Any(ci => ci.opcode == OpCodes.Ldsfld &&
                 ci.operand is FieldInfo f && f.Name == "CookKeep");
             int count = 0;
-            if (hasCook && Ralnenex.StockMethod != null)
+            if (hasCook && VikingsForHire.StockMethod != null)
             {
                 foreach (var ci in list)
                 {
                     if (ci.opcode == OpCodes.Call || ci.opcode == OpCodes.Callvirt)
                     {
                         var callee = ci.operand as MethodInfo;
-                        if (callee != null && callee == Ralnenex.StockMethod)
+                        if (callee != null && callee == VikingsForHire.StockMethod)
                         {
                             // Callvirt becomes Call because CookKeepStock is static. The stack
                             // stays balanced only if StockMethod takes a ZDO and a string and
@@ -382,14 +382,14 @@ namespace BrireNo
         {
             // The real stock is read first, so every early return and any error fall back to the
             // unmodified value.
-            int stock = Ralnenex.Stock(banner, prefab);
+            int stock = VikingsForHire.Stock(banner, prefab);
             if (!Cfg.IsActive || Cfg.OverrideCookKeep == null || !Cfg.OverrideCookKeep.Value)
                 return stock;
             try
             {
                 // Returning 0 instead of the stock makes the CookKeep comparison see no stock. For
                 // example, with a stock of 20 and a banner limit of 50, the method returns 0.
-                if (Ralnenex.RawLimit(banner, prefab) > 0 || Rules.Max(prefab) > 0)
+                if (VikingsForHire.RawLimit(banner, prefab) > 0 || Rules.Max(prefab) > 0)
                 {
                     Log.Debug("cookkeep|" + prefab, () => "Cook: CookKeep replaced by cap for " + prefab + " (stock " + stock + ")");
                     return 0;
@@ -602,7 +602,7 @@ namespace BrireNo
             {
                 // An inactive category reports int.MaxValue and stays food; 0 or less hides the
                 // item from every meal method.
-                if (Reserve.Available(Scope.Viking, Ralnenex.ItemPrefab(item)) <= 0)
+                if (Reserve.Available(Scope.Viking, VikingsForHire.ItemPrefab(item)) <= 0)
                     __result = false;
             }
             catch (Exception ex) { Log.Debug("food-err", () => "Food predicate: " + ex.Message); }
@@ -619,7 +619,7 @@ namespace BrireNo
             try
             {
                 if (!ChestMap.IsSettlementChest(__instance)) return true;
-                int avail = Reserve.Available(Scope.Viking, Ralnenex.ItemPrefab(item));
+                int avail = Reserve.Available(Scope.Viking, VikingsForHire.ItemPrefab(item));
                 if (avail == int.MaxValue) return true;                     // inactive category
                 // Skipping the original with __result false reports that nothing was removed.
                 if (avail <= 0) { __result = false; return false; }

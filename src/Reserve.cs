@@ -1,9 +1,9 @@
 /*
  * Works out how many units of one item a settlement helper may take without cutting into the
  * configured reserve. Available finds the item's minimum through Rules and the helper's banner
- * through Ralnenex, then asks ChestStock for the usable stock. ChestStock is the chest count minus what
+ * through VikingsForHire, then asks ChestStock for the usable stock. ChestStock is the chest count minus what
  * resident helpers already carry. It caches that figure per banner and item for half a second.
- * OnConsumed clears this cache and the stock cache in Ralnenex, so the next query after items are taken
+ * OnConsumed clears this cache and Vikings for Hire's stock cache, so the next query after items are taken
  * counts again.
  */
 using System.Collections.Generic;
@@ -34,7 +34,7 @@ namespace BrireNo
         public static void OnConsumed()
         {
             s_cache.Clear();
-            Ralnenex.InvalidateRalnenexStock();
+            VikingsForHire.InvalidateStock();
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace BrireNo
             if (min <= 0)
                 return int.MaxValue;
 
-            ZDO banner = Ralnenex.BannerFor(viking);
+            ZDO banner = VikingsForHire.BannerFor(viking);
             if (banner == null)
                 return int.MaxValue;
 
@@ -70,8 +70,8 @@ namespace BrireNo
             if (s_cache.TryGetValue(key, out hit) && hit.Value > now)
                 return hit.Key;
 
-            int chestContainers = Ralnenex.Stock(banner, prefab);
-            int coSettlers = Ralnenex.ResidentBagCount(banner, prefab);
+            int chestContainers = VikingsForHire.Stock(banner, prefab);
+            int coSettlers = VikingsForHire.ResidentBagCount(banner, prefab);
             // Items already in residents' bags are subtracted. If bags hold more than the chests
             // report, the result is clamped to zero.
             int stock = chestContainers - coSettlers;

@@ -38,7 +38,7 @@ namespace BrireNo
         public static SortCategory CategoryOf(ItemDrop.ItemData item)
         {
             var sh = item.m_shared;
-            string prefab = Ralnenex.ItemPrefab(item), all = prefab + " " + sh.m_name;
+            string prefab = VikingsForHire.ItemPrefab(item), all = prefab + " " + sh.m_name;
             switch (sh.m_itemType)
             {
                 case ItemDrop.ItemData.ItemType.Trophy: return SortCategory.Trophies;
@@ -79,7 +79,7 @@ namespace BrireNo
         // ------------------------------------------------------------- chests
 
         static Inventory Inv(Container c) => c.GetInventory();
-        static string PrefabOf(ItemDrop.ItemData i) => Ralnenex.ItemPrefab(i);
+        static string PrefabOf(ItemDrop.ItemData i) => VikingsForHire.ItemPrefab(i);
         static bool IsDump(Container c) => ChestTagging.Active && ChestTagging.TagOf(c) == ChestTagging.Dump;
         static SortCategory? TagCategory(Container c) => ChestTagging.Active ? ChestTagging.CategoryOf(c) : null;
 
@@ -97,11 +97,11 @@ namespace BrireNo
 
         static void Bind()
         {
-            if (s_chests != null || Ralnenex.VikingNpc == null) return;
-            s_chestFor = AccessTools.Method(Ralnenex.VikingNpc, "ChestFor");
-            s_chests = AccessTools.Method(Ralnenex.VikingNpc, "SettlementChests");
-            s_signOf = AccessTools.Method(Ralnenex.VikingNpc, "SignOf");
-            s_suits = AccessTools.Method(Ralnenex.VikingNpc, "ChestSuits");
+            if (s_chests != null || VikingsForHire.VikingNpc == null) return;
+            s_chestFor = AccessTools.Method(VikingsForHire.VikingNpc, "ChestFor");
+            s_chests = AccessTools.Method(VikingsForHire.VikingNpc, "SettlementChests");
+            s_signOf = AccessTools.Method(VikingsForHire.VikingNpc, "SignOf");
+            s_suits = AccessTools.Method(VikingsForHire.VikingNpc, "ChestSuits");
         }
 
         static List<Container> Chests(object viking)
@@ -124,7 +124,7 @@ namespace BrireNo
             SortCategory cat = CategoryOf(item);
             var signed = list.FirstOrDefault(c => IsSigned(c) && (bool)s_suits.Invoke(viking, new object[] { c, item }));
             if (signed != null) return signed;
-            var unsigned = list.Where(c => !IsSigned(c) && Ralnenex.IsStorageChest(c)).ToList();
+            var unsigned = list.Where(c => !IsSigned(c) && VikingsForHire.IsStorageChest(c)).ToList();
             Vector3 me = (viking as Component).transform.position;
             var empty = unsigned.Where(c => Inv(c).GetAllItems().Count == 0)
                 .OrderBy(c => Vector3.Distance(c.transform.position, me)).FirstOrDefault();
@@ -177,12 +177,12 @@ namespace BrireNo
 
         static object SortTask(Container from, Container to, ItemDrop.ItemData pile)
         {
-            var task = Activator.CreateInstance(Ralnenex.WorkTask, nonPublic: true);
-            AccessTools.Field(Ralnenex.WorkTask, "Kind").SetValue(task, Enum.Parse(Ralnenex.TaskKind, "Sort"));
-            AccessTools.Field(Ralnenex.WorkTask, "Target").SetValue(task, from);
-            AccessTools.Field(Ralnenex.WorkTask, "Destination").SetValue(task, to);
-            AccessTools.Field(Ralnenex.WorkTask, "Item").SetValue(task, PrefabOf(pile));
-            AccessTools.Field(Ralnenex.WorkTask, "Count").SetValue(task, pile.m_stack);
+            var task = Activator.CreateInstance(VikingsForHire.WorkTask, nonPublic: true);
+            AccessTools.Field(VikingsForHire.WorkTask, "Kind").SetValue(task, Enum.Parse(VikingsForHire.TaskKind, "Sort"));
+            AccessTools.Field(VikingsForHire.WorkTask, "Target").SetValue(task, from);
+            AccessTools.Field(VikingsForHire.WorkTask, "Destination").SetValue(task, to);
+            AccessTools.Field(VikingsForHire.WorkTask, "Item").SetValue(task, PrefabOf(pile));
+            AccessTools.Field(VikingsForHire.WorkTask, "Count").SetValue(task, pile.m_stack);
             Log.Debug("sort-move|" + PrefabOf(pile), () => "Storekeeper: " + pile.m_stack + " " + PrefabOf(pile) + " " + from.name + " -> " + to.name);
             return task;
         }
@@ -196,7 +196,7 @@ namespace BrireNo
                 Bind();
                 var chests = Chests(__instance);
                 var targets = chests.Where(c => !IsDump(c)).ToList();
-                foreach (var dump in chests.Where(c => IsDump(c) && Ralnenex.IsStorageChest(c)))
+                foreach (var dump in chests.Where(c => IsDump(c) && VikingsForHire.IsStorageChest(c)))
                     foreach (var pile in Inv(dump).GetAllItems())
                     {
                         var to = s_chestFor.Invoke(__instance, new object[] { pile, targets }) as Container;

@@ -35,7 +35,7 @@ namespace BrireNo.Tests
                 Assert.Equal(0, SettlementResourceLimits.Limit(w.BannerZdo, "CookedMeat"));
                 Assert.False(Harmony.HasAnyPatches(BrireNoPlugin.Guid));
 
-                Chainloader.PluginInfos.Remove(BrireNoPlugin.RalnenexGuid);
+                Chainloader.PluginInfos.Remove(BrireNoPlugin.VikingsForHireGuid);
                 Cfg.Synced.Clear();
                 string idle = Host.Capture(Host.Start);
                 Assert.Contains("is not installed - nothing to patch. BrireNo is idle.", idle);
@@ -44,7 +44,7 @@ namespace BrireNo.Tests
             }
             finally
             {
-                Chainloader.PluginInfos[BrireNoPlugin.RalnenexGuid] = new BepInEx.PluginInfo();
+                Chainloader.PluginInfos[BrireNoPlugin.VikingsForHireGuid] = new BepInEx.PluginInfo();
                 Cfg.Synced.Clear();
                 Host.Capture(Host.Start);
             }

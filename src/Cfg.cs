@@ -105,7 +105,7 @@ internal static class Cfg
         OverrideCookKeep = cfg.Bind(GeneralSection, "OverrideCookKeep", true,
             new ConfigDescription(
                 "Cauldron dishes chosen at the banner use this mod's Max for their category " +
-                "(e.g. Cooked & Baked Food Max 50) instead of RALNENEX's fixed CookKeep (10). " +
+                "(e.g. Cooked & Baked Food Max 50) instead of Vikings for Hire's fixed CookKeep (10). " +
                 "A manual banner limit still wins." + SyncNote,
                 null, new ConfigurationManagerAttributes { Order = 90 }));
 
@@ -164,7 +164,7 @@ internal static class Cfg
             new ConfigDescription(
                 "Smarter chest sorting for workers and the storekeeper: items go to (1) a signed chest that accepts them, " +
                 "(2) an unsigned chest that holds only that item, (3) an empty unsigned chest, (4) an unsigned chest holding " +
-                "only that item's category, then (5) RALNENEX's usual choice. When idle, the storekeeper also splits mixed unsigned " +
+                "only that item's category, then (5) Vikings for Hire's usual choice. When idle, the storekeeper also splits mixed unsigned " +
                 "chests: the most plentiful item stays, other items move to a cleaner chest, one whole pile at a time with no back-and-forth. " +
                 "StorekeeperSortMode picks by-category (default) or single-item chests. " +
                 "Sorting never uses Min reserves." + SyncNote,

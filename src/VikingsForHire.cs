@@ -38,7 +38,7 @@ namespace BrireNo
         GearAmmo = 9, HidesDrops = 10
     }
 
-    internal static class Ralnenex
+    internal static class VikingsForHire
     {
         /// <summary>
         /// Null when the lookup in Init failed.
@@ -189,7 +189,7 @@ namespace BrireNo
         /// Any reflection or clearing failure is swallowed, so a failed clear never breaks the
         /// caller.
         /// </summary>
-        public static void InvalidateRalnenexStock()
+        public static void InvalidateStock()
         {
             try
             {
