@@ -167,14 +167,14 @@ namespace BrireNo
         /// </summary>
         static void Build(ObjectDB db, ZNetScene scene)
         {
-            // 1. Everything any recipe makes.
+            // Everything any recipe makes.
             var crafted = new HashSet<string>(StringComparer.Ordinal);
             // A prefab counts as crafted if any recipe produces it, whatever the station.
             if (db.m_recipes != null)
                 foreach (var r in db.m_recipes)
                     if (r != null && r.m_item != null) crafted.Add(r.m_item.gameObject.name);
 
-            // 2-4. Facts harvested from every loaded prefab and build piece: cooking station
+            // Facts harvested from every loaded prefab and build piece: cooking station
             // conversions, fermenter conversions, plantables, pickable drops and beehive honey.
             var cookFrom = new HashSet<string>(StringComparer.Ordinal);
             var cookTo = new HashSet<string>(StringComparer.Ordinal);
@@ -231,7 +231,7 @@ namespace BrireNo
                         if (hv != null && hv.m_honeyItem != null) hive.Add(hv.m_honeyItem.gameObject.name);
                     }
                     catch (Exception e) { Log.Debug("classify-piece", () => "Skipped prefab while classifying: " + e.Message); }
-            // 5. Per item.
+            // Then each item.
             s_byPrefab = new Dictionary<string, Category>(StringComparer.Ordinal);
             s_prefabByToken = new Dictionary<string, string>(StringComparer.Ordinal);
             var tally = new Dictionary<Category, int>();

@@ -314,7 +314,7 @@ namespace BrireNo
             }
         }
 
-        // ------------------------------------------------------------- patch 1
+        // ------------------------------------------------------------- global Max cap
 
         private static void Limit_Postfix(string prefab, ref int __result)
         {
@@ -338,7 +338,7 @@ namespace BrireNo
         private static void Ui_Prefix() { UiDepth++; }
         private static void Ui_Finalizer() { if (UiDepth > 0) UiDepth--; }
 
-        // ------------------------------------------------------------- patch 2
+        // ------------------------------------------------------------- CookKeep override
 
         private static IEnumerable<CodeInstruction> FindRecipeTask_Transpiler(IEnumerable<CodeInstruction> instructions)
         {
@@ -399,7 +399,7 @@ namespace BrireNo
             return stock;
         }
 
-        // ------------------------------------------------------------- patch 3
+        // ------------------------------------------------------------- Min reserve at planning
 
         // Planner half of the reserve: a withdraw is declined when nothing above Min
         // is left and clamped to what remains otherwise.
@@ -497,7 +497,7 @@ namespace BrireNo
         /// </summary>
         private static void Scope_Finalizer(ScopeState __state) { Scope.Restore(__state); }
 
-        // ------------------------------------------------------------- patch 6
+        // ------------------------------------------------------------- Min reserve when pulling, seeds and builders
 
         private static bool TakeFromChest_Prefix(object __instance, string item, ref int count)
         {
@@ -583,7 +583,7 @@ namespace BrireNo
             catch (Exception ex) { Log.Debug("count-err", () => "CountItems postfix: " + ex.Message); }
         }
 
-        // ------------------------------------------------------------- patch 11: eating
+        // ------------------------------------------------------------- eating
 
         private static void EatScope_Prefix(object __instance, out ScopeState __state)
         {
@@ -636,7 +636,7 @@ namespace BrireNo
             if (__result && Scope.Kind == ScopeKind.Eat) Reserve.OnConsumed();
         }
 
-        // ------------------------------------------------------------- patch 13: chest map
+        // ------------------------------------------------------------- chest map
 
         private static void ContainerAwake_Postfix(Container __instance) { ChestMap.Register(__instance); }
 
