@@ -76,7 +76,7 @@ namespace BrireNo
         /// must be non-null for the extension to run.
         /// </summary>
         private static MethodInfo s_cookChosen, s_backpackCount, s_findWithdraw, s_cookRecipe, s_stationsInZone, s_isAtLimitDrop;
-        private static System.Reflection.MethodInfo s_getSettlementId;
+        private static MethodInfo s_getSettlementId;
         private static FieldInfo s_supplies, s_zanim;
         private static FieldInfo s_cookKeep;
         private static PropertyInfo s_backpackInv;
@@ -110,7 +110,7 @@ namespace BrireNo
         {
             // A null or empty prefab is never culinary, even when it has food stats.
             if (string.IsNullOrEmpty(prefab)) return false;
-            if (prefab == "FishRaw" || hasFoodStats) return true;
+            if (prefab == FishRaw || hasFoodStats) return true;
             return cat == Category.CookedBaked || cat == Category.UnbakedBases || cat == Category.RawMeats;
         }
 
@@ -130,7 +130,7 @@ namespace BrireNo
             amount = Math.Max(1, amount);
             // Example: amount 2, quality 3, multiplier 0.5 gives 2 + ceil(2*2*0.5) = 4; multiplier
             // 0.3 gives a bonus of ceil(1.2) = 2, so the yield is also 4.
-            return amount + (int)Math.Ceiling((double)((Math.Max(1, quality) - 1) * amount * multiplier));
+            return amount + (int)Math.Ceiling((Math.Max(1, quality) - 1) * amount * multiplier);
         }
 
         // --- catalog -----------------------------------------------------------------------
@@ -403,7 +403,7 @@ namespace BrireNo
                 {
                     __result = task;
                     // The host's problem string is cleared once a task is found.
-                    s_workProblem?.SetValue(__instance, (object)null);
+                    s_workProblem?.SetValue(__instance, null);
                     Log.Debug("brew-craft", () => "Brewer " + viking.name + ": crafting/fetching for a mead base");
                 }
             }
@@ -613,7 +613,7 @@ namespace BrireNo
 
         private static void Craft(UnityEngine.Component viking, Recipe recipe)
         {
-            if (viking == null || recipe == null || viking == null) return;
+            if (viking == null || recipe == null) return;
             // Recipes that need all their ingredients are passed to the host's CookRecipe
             // unchanged.
             if (!recipe.m_requireOnlyOneIngredient) { s_cookRecipe.Invoke(viking, new object[] { recipe }); return; }

@@ -148,11 +148,11 @@ namespace BrireNo
             Patch(h, report, "VikingNpc.FindRecipeTask (extra cook stations + FishRaw planner)",
                 M(npc, "FindRecipeTask"), prefix: nameof(Cook.FindRecipeTask_Prefix), owner: typeof(Cook));
 
-            // Priority 800 is above Harmony's default, so this prefix runs before the
+            // Priority.First (800) is above Harmony's default, so this prefix runs before the
             // ChestFor_Prefix attached further down at the default priority.
             Patch(h, report, "VikingNpc.ChestFor (never deposit into Dump chests; runs first)",
                 M(npc, "ChestFor"), prefix: nameof(Sorting.ChestForDump_Prefix),
-                prefixPriority: 800, owner: typeof(Sorting));
+                prefixPriority: Priority.First, owner: typeof(Sorting));
             Patch(h, report, "VikingNpc.SortDestination (ignore Dump chests and wrong-category tagged chests)",
                 M(npc, "SortDestination"), postfix: nameof(Sorting.SortDestination_Postfix),
                 owner: typeof(Sorting));
@@ -163,12 +163,12 @@ namespace BrireNo
             Patch(h, report, "Container.GetHoverText (chest tag + hint)",
                 AccessTools.Method(typeof(Container), "GetHoverText"),
                 postfix: nameof(ChestTagUI.GetHoverText_Postfix), owner: typeof(ChestTagUI));
-            // Priority 200 is below the default, so other Interact prefixes at the default
+            // Priority.Low (200) is below the default, so other Interact prefixes at the default
             // priority run before this one.
             Patch(h, report, "Container.Interact (modifier + Use opens the Tag Picker)",
                 AccessTools.Method(typeof(Container), "Interact"),
                 prefix: nameof(ChestTagUI.Interact_Prefix),
-                prefixPriority: 200, owner: typeof(ChestTagUI));
+                prefixPriority: Priority.Low, owner: typeof(ChestTagUI));
             // Input is blocked on both PlayerController and Player while the picker is open.
             Patch(h, report, "PlayerController.TakeInput (blocked while the picker is open)",
                 AccessTools.Method(typeof(PlayerController), "TakeInput"),
@@ -272,7 +272,7 @@ namespace BrireNo
         /// </summary>
         private static MethodInfo M(Type t, string name)
         {
-            return t == null ? (MethodInfo)null
+            return t == null ? null
                 : AccessTools.Method(t, name);
         }
 

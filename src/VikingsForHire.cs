@@ -229,7 +229,7 @@ namespace BrireNo
                 if (s_findNear != null && s_searchRadius != null)
                 {
                     // Convert.ToSingle accepts whatever numeric type the property returns.
-                    float radius = (float)Convert.ToSingle(s_searchRadius.GetValue(null, null));
+                    float radius = Convert.ToSingle(s_searchRadius.GetValue(null, null));
                     var b = s_findNear.Invoke(null, new object[] { viking.transform.position, radius }) as Component;
                     if (b != null)
                     {
