@@ -44,12 +44,12 @@ namespace BrireNo
         /// </summary>
         public static List<string> Collect(DropSpec spec)
         {
-            var outDrops = new HashSet<string>(StringComparer.Ordinal);
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             var order = new List<string>();
             int depth = 0;
-            for (var spawned = spec; spawned != null && depth < 4; spawned = spawned.SpawnsOnDestroy, depth++)
-                foreach (var name in spawned.Drops)
-                    if (!string.IsNullOrEmpty(name) && outDrops.Add(name)) order.Add(name);
+            for (var node = spec; node != null && depth < 4; node = node.SpawnsOnDestroy, depth++)
+                foreach (var name in node.Drops)
+                    if (!string.IsNullOrEmpty(name) && seen.Add(name)) order.Add(name);
             return order;
         }
 

@@ -284,7 +284,7 @@ namespace BrireNo
             // Only consumables and materials are sorted further; every other item type gets None.
             if (type != ItemDrop.ItemData.ItemType.Consumable && type != ItemDrop.ItemData.ItemType.Material)
                 return Category.None;
-            var crafted_ = crafted.Contains(prefab);
+            var isCrafted = crafted.Contains(prefab);
             // ...meads and potions (fermenter output, consumable effects, or by name)...
             if (fermTo.Contains(prefab)) return Category.MeadsPotions;
 
@@ -304,7 +304,7 @@ namespace BrireNo
             // ...then the non-food inputs (fermentation/cooking bases, raw ingredients, farmables)...
             if (fermFrom.Contains(prefab)) return Category.UnbakedBases;
             // A cooking input that a recipe also makes is a prepared base, not a raw ingredient.
-            if (cookFrom.Contains(prefab) && crafted_) return Category.UnbakedBases;
+            if (cookFrom.Contains(prefab) && isCrafted) return Category.UnbakedBases;
             // Without station data, words such as dough or uncooked mark a base, unless a cooking
             // station produces the item.
             if (!cookTo.Contains(prefab) && Has(all, UnbakedWords)) return Category.UnbakedBases;
@@ -315,19 +315,19 @@ namespace BrireNo
                             || (pickDrops.Contains(prefab) && Has(all, PlantWords));
             // An item a cooking station accepts, that no recipe makes and that is not farmable, is
             // raw meat; a farmable station input skips this and lands in crops later.
-            if (cookFrom.Contains(prefab) && !crafted_ && !farmable) return Category.RawMeats;
+            if (cookFrom.Contains(prefab) && !isCrafted && !farmable) return Category.RawMeats;
             // Name fallback for raw meat: a meat word with no cooked word, on an item that nothing
             // crafts or cooks and that is not farmable.
-            if (!crafted_ && !cookTo.Contains(prefab) && !farmable && Has(all, MeatWords) && !Has(all, CookedWords))
+            if (!isCrafted && !cookTo.Contains(prefab) && !farmable && Has(all, MeatWords) && !Has(all, CookedWords))
                 return Category.RawMeats;
             // ...then cooked food...
-            if (edible && (crafted_ || cookTo.Contains(prefab) || Has(all, CookedWords)))
+            if (edible && (isCrafted || cookTo.Contains(prefab) || Has(all, CookedWords)))
                 return Category.CookedBaked;
             // ...then plants/forage.
             if (plantables.Contains(prefab) && Has(all, SeedWords)) return Category.Seeds;
             if (farmable) return Category.CropsForage;
             // Any other edible item that no recipe makes is treated as forage.
-            if (edible && !crafted_) return Category.CropsForage;
+            if (edible && !isCrafted) return Category.CropsForage;
             // These two are matched on the token alone, whether or not the item is edible.
             if (token.IndexOf("dandelion", StringComparison.OrdinalIgnoreCase) >= 0
                 || token.IndexOf("thistle", StringComparison.OrdinalIgnoreCase) >= 0)

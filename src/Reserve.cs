@@ -70,11 +70,11 @@ namespace BrireNo
             if (s_cache.TryGetValue(key, out hit) && hit.Value > now)
                 return hit.Key;
 
-            int chestContainers = VikingsForHire.Stock(banner, prefab);
-            int coSettlers = VikingsForHire.ResidentBagCount(banner, prefab);
+            int inChests = VikingsForHire.Stock(banner, prefab);
+            int inResidentBags = VikingsForHire.ResidentBagCount(banner, prefab);
             // Items already in residents' bags are subtracted. If bags hold more than the chests
             // report, the result is clamped to zero.
-            int stock = chestContainers - coSettlers;
+            int stock = inChests - inResidentBags;
             if (stock < 0)
                 stock = 0;
 
